@@ -1,0 +1,57 @@
+using Rhino.Geometry;
+using Rhino.DocObjects;
+using SpatialSlur.Rhino;
+
+namespace TelmeLor.Architecture
+{
+    public class AUnitIndustrial : AUnit
+    {
+
+        public AUnitIndustrial() : base() { }
+
+        public AUnitIndustrial(Polyline boundary_, Polyline circulationBoundary_, Polyline facadeBoundary_, double height_, int level_, int id_, int[] heIndices_, int buildingId_, ALayout layout_ = null) : base(boundary_, circulationBoundary_, facadeBoundary_, height_, level_, id_, heIndices_, buildingId_, layout_)
+        {
+            name = "Industrial";
+            type = EUnitType.industrial;
+        }
+
+        public AUnitIndustrial(Brep brep, Polyline circulationBoundary_, Polyline facadeBoundary_, double height_, int level_, int id_, int buildingId_) : base(brep, circulationBoundary_, facadeBoundary_, height_, level_, id_, buildingId_)
+        {
+            name = "Industrial";
+            type = EUnitType.industrial;
+        }
+
+        public AUnitIndustrial(AUnit other) : base(other)
+        {
+            name = "Industrial";
+            type = EUnitType.industrial;
+        }
+
+        /// <summary>
+        /// Returns a copy of this AUnitIndustrial.
+        /// </summary>
+        /// <returns></returns>
+        public override AUnit Duplicate()
+        {
+            return new AUnitIndustrial(this);
+        }
+
+        /// <summary>
+        /// Returns a serialisable version of this class
+        /// </summary>
+        public override IOUnit Serialise()
+        {
+            IOUnit unit = new IOUnit
+            {
+                area = GetArea(),
+                mesh = ADataSerialise.SerialiseRhinoMesh(GetMesh(true, 0.97)),
+                type = type.ToString(),
+                level = level,
+                id = id,
+                buildingId = buildingId
+            };
+            return unit;
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace TelmeLor.Architecture.Furniture
+{
+    public enum EPlacementType
+    {
+        wall,
+        center,
+        corner,
+        any
+    }
+}

@@ -1,0 +1,8 @@
+using Rhino;
+
+namespace TelmeLor.Architecture
+{
+    public class AiGAManager
+    {
+    }
+}
