@@ -74,5 +74,22 @@ namespace Dorsaro.Tests
             Assert.False(string.IsNullOrEmpty(shortened.Content));
             Assert.Equal(8, Run("urban_get_metrics", "{}").GetProperty("Metrics").GetProperty("BuildingCount").GetInt32());
         }
+
+        [Fact]
+        public void BuildingToolsReadTheMasterplan()
+        {
+            var metrics = Regenerate().NewMetrics;
+            var masterplan = Run("query_masterplan_metrics", "{}").GetProperty("masterplans")[0];
+            Assert.Equal(metrics.TotalGFA, masterplan.GetProperty("totalGFA_m2").GetDouble(), 0);
+            Assert.Equal(metrics.TotalNSA, masterplan.GetProperty("totalNSA_m2").GetDouble(), 0);
+            Assert.Equal(4 * 65 * 40, masterplan.GetProperty("siteAreaM2").GetDouble(), 0);
+            Assert.Equal(metrics.BuildingCount, masterplan.GetProperty("totalBuildings").GetInt32());
+
+            Assert.Equal(4, Run("query_parcels_data", "{}").GetProperty("parcel_count").GetInt32());
+            Assert.Equal(0, Run("query_parcels_data", "{\"parcel_id\": 99}").GetProperty("parcel_count").GetInt32());
+            var elements = Run("query_urbanism_elements", "{}").GetProperty("area_by_type");
+            Assert.Equal((1, 4), (elements.GetProperty("RoadNetwork").GetProperty("count").GetInt32(), elements.GetProperty("GreenArea").GetProperty("count").GetInt32()));
+            Assert.Equal(0, Run("query_urbanism_elements", "{\"element_type\": \"Podium\"}").GetProperty("element_count").GetInt32());
+        }
     }
 }

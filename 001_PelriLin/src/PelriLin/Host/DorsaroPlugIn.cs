@@ -30,7 +30,8 @@ namespace PelriLin.Host
             ISiteContextToolContext? site = null,
             IUrbanismToolContext? urbanism = null)
         {
-            Building = building ?? new BuildingToolContext();
+            urbanism ??= new UrbanismToolContext();
+            Building = building ?? new BuildingToolContext(urbanism as UrbanismToolContext);
             Tools.RegisterBuildingTools(Building);
             Tools.RegisterGeometryAuthoringTools(Geometry);
             Tools.RegisterLayoutTools(layout ?? new LayoutToolContext(Building));
@@ -38,7 +39,7 @@ namespace PelriLin.Host
             Tools.RegisterFacadeQueryTools(facadeQuery ?? new FacadeQueryToolContext(Building));
             Tools.RegisterFacadeAuthoringTools(facadeAuthoring ?? new FacadeAuthoringToolContext(Building));
             Tools.RegisterSiteContextTools(site ?? new SiteContextToolContext());
-            Tools.RegisterUrbanismTools(urbanism ?? new UrbanismToolContext());
+            Tools.RegisterUrbanismTools(urbanism);
             Agent = new BuildingDesignAgent(provider, Tools);
         }
 

@@ -26,6 +26,9 @@ namespace PelriLin.Host
             UnitDepth = 12, Setback = 3, SideSetback = -1, RearSetback = -1, StreetWidth = 10, RowPattern = "perimeter"
         };
 
+        /// <summary>The current masterplan and the street width it was laid out with.</summary>
+        public (AUrbanismManager Manager, double StreetWidth) Masterplan => (_manager, _parameters.StreetWidth);
+
         // ── buildings ──
 
         public string GetUrbanBuildingContextSummary()

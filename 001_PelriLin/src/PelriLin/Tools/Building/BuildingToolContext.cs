@@ -1,4 +1,5 @@
 using System.Text;
+using PelriLin.Host;
 using PelriLin.Schema;
 using Rhino;
 using Rhino.Geometry;
@@ -251,12 +252,15 @@ namespace PelriLin.Tools.Building
     /// Building tools on the buildings the host hands over with <see cref="SetCurrentBuilding"/>:
     /// queries read TelmeLor's buildings (units, walls, doors, outlines, metrics) and modifiers change
     /// them through the engine's own methods, reporting the figures before and after.
-    /// Parcels and urbanism elements belong to an urbanism context, which this one does not hold.
+    /// Parcels, urbanism elements and masterplan metrics are read from the urbanism context's current masterplan.
     /// </summary>
     public class BuildingToolContext : IBuildingToolContext
     {
         private readonly List<ABuildingBase> _buildings = new();
         private DevelopmentTargetData? _targets;
+        private readonly UrbanismToolContext? _urbanism;
+
+        public BuildingToolContext(UrbanismToolContext? urbanism = null) => _urbanism = urbanism;
 
         public bool IsUrbanMode { get; set; }
 
@@ -654,15 +658,60 @@ namespace PelriLin.Tools.Building
             return result;
         }
 
-        /// <summary>Parcels come with an urbanism context; the buildings handed over here have none.</summary>
-        public List<ParcelQueryData> GetParcelsData(int? parcelId = null) => new();
+        /// <summary>The parcels of the urbanism context's masterplan (id 0); parcel ids are its parcel indices.</summary>
+        public List<ParcelQueryData> GetParcelsData(int? parcelId = null)
+        {
+            var manager = _urbanism?.Masterplan.Manager;
+            return manager == null ? new() : manager.Parcels.Select((p, id) => new ParcelQueryData
+            {
+                ParcelId = id,
+                Area = Area(new Curve[] { p.Boundary.ToNurbsCurve() }),
+                MaxHeight = p.MaxHeight,
+                MinHeight = p.MinHeight,
+                MaxBuildingLength = p.MaxLength,
+                MinBuildingLength = p.MinLength,
+                UnitDepth = p.UnitDepth,
+                Setback = p.Setback,
+                TargetBuildingWidth = p.TargetBuildingWidth,
+                TargetBuildingDepth = p.TargetBuildingDepth,
+                StreetEdgeIndices = p.StreetEdgeIndices.ToList(),
+                BoundaryPoints = p.Boundary.Select(ToArray).ToArray(),
+                Typology = p.urbanTypology.ToString(),
+                GeneratedBuildingId = p.MyBuildings.Count > 0 ? manager.Buildings.IndexOf(p.MyBuildings[0]) : null
+            }).Where(p => parcelId == null || p.ParcelId == parcelId).ToList();
+        }
 
-        /// <summary>Urbanism elements come with an urbanism context; the buildings handed over here have none.</summary>
-        public List<UrbanismElementData> GetUrbanismElements(string? elementType = null) => new();
+        /// <summary>
+        /// The masterplan's street network (RoadNetwork: the engine's road mesh on the street centre lines, the
+        /// parcels grown back by half the street width) and its parcels' gardens (GreenArea).
+        /// </summary>
+        public List<UrbanismElementData> GetUrbanismElements(string? elementType = null)
+        {
+            var result = new List<UrbanismElementData>();
+            var (manager, streetWidth) = _urbanism?.Masterplan ?? default;
+            if (manager == null || manager.Parcels.Count == 0) return result;
+            void Add(string type, double area, IEnumerable<Polyline> boundaries, string key, string value)
+            {
+                if (elementType == null || elementType == type)
+                    result.Add(new UrbanismElementData { ElementId = result.Count, ElementType = type, Area = area, ParentMasterplanId = 0,
+                        Boundaries = boundaries.Select(b => b.Select(ToArray).ToArray()).ToList(), Properties = { [key] = value } });
+            }
+            var centreLines = manager.Parcels.Select(p => AFnPolyline.VariableOffset(p.Boundary,
+                Enumerable.Range(0, p.Boundary.SegmentCount).Select(i => p.StreetEdgeIndices.Contains(i) ? streetWidth / 2 : 0.0).ToList())).ToList();
+            var roads = new ALandscapeManager(centreLines, null, streetWidth / 2).ComputeRoadNetwork();
+            Add("RoadNetwork", AreaMassProperties.Compute(roads)?.Area ?? 0, roads.GetNakedEdges() ?? Array.Empty<Polyline>(), "street_width", streetWidth.ToString());
+            for (int id = 0; id < manager.Parcels.Count; id++)
+                foreach (var garden in ALandscapeManager.CreateGardenBoundariesFromParcel(manager.Parcels[id]))
+                    Add("GreenArea", Area(new Curve[] { garden.ToNurbsCurve() }), new[] { garden }, "parcel_id", id.ToString());
+            return result;
+        }
 
         public void SetDevelopmentTargets(DevelopmentTargetData targets) => _targets = targets;
 
-        public DevelopmentTargetData? GetDevelopmentTargets() => _targets;
+        /// <summary>The targets set here, else those stored with the urbanism context.</summary>
+        public DevelopmentTargetData? GetDevelopmentTargets() => _targets ?? (_urbanism?.GetUrbanTargets() is { } urban
+            ? new DevelopmentTargetData { TargetGFA = urban.TargetGFA, TargetFAR = urban.TargetFAR, TargetCoverage = urban.TargetCoverage, TolerancePct = urban.TolerancePct }
+            : null);
 
         public BuildingConstraintsData GetBuildingConstraints(int buildingId)
         {
@@ -694,9 +743,33 @@ namespace PelriLin.Tools.Building
             ErrorDetails = $"Parcel {parcelId} not found: the current context holds buildings and no parcels."
         };
 
-        /// <summary>The buildings handed over form the one masterplan, id 0; no parcel gives it a site area.</summary>
+        /// <summary>
+        /// The one masterplan, id 0: the urbanism context's, on the sum of its parcel areas, when it has parcels;
+        /// otherwise the buildings handed over, which no parcel gives a site area.
+        /// </summary>
         public List<MasterplanMetricsData> GetMasterplanMetrics(int? masterplanId = null)
         {
+            var manager = _urbanism?.Masterplan.Manager;
+            if (manager != null && manager.Parcels.Count > 0)
+            {
+                if ((masterplanId ?? 0) != 0) return new();
+                var breakdown = manager.Buildings.Select((b, id) => { var m = BuildingMetrics(b); m.BuildingId = id; return m; }).ToList();
+                double siteArea = GetParcelsData().Sum(p => p.Area), gfa = breakdown.Sum(b => b.GFA);
+                return new()
+                {
+                    new MasterplanMetricsData
+                    {
+                        SiteArea = siteArea,
+                        TotalGFA = gfa,
+                        TotalNSA = breakdown.Sum(b => b.NSA),
+                        FAR = siteArea > 0 ? gfa / siteArea : 0,
+                        BuildingCoverage = siteArea > 0 ? 100 * breakdown.Sum(b => b.RoofArea) / siteArea : 0,
+                        TotalBuildings = breakdown.Count,
+                        TotalUnits = breakdown.Sum(b => b.UnitCount),
+                        BuildingBreakdown = breakdown
+                    }
+                };
+            }
             if (_buildings.Count == 0 || (masterplanId ?? 0) != 0) return new();
             var metrics = GetDevelopmentMetrics();
             return new()
