@@ -68,11 +68,24 @@ namespace Dorsaro.Tests
         public void ShorteningCornerBuildingsKeepsTheMetricsAnswering()
         {
             Run("create_rectangle", "{\"corner_x\": 0, \"corner_y\": 0, \"width\": 150, \"depth\": 100}");
-            Run("urban_regenerate", "{\"scope\": \"all\", \"typology\": \"corner\"}");
+            var corner = Run("urban_regenerate", "{\"scope\": \"all\", \"typology\": \"corner\"}").Deserialize<MasterplanRegenerationResult>();
+            Assert.All(corner.PerParcelMetrics, p => Assert.True(p.GFA > 0 && p.LotCoverage > 0));
             var shortened = _plugIn.Tools.ExecuteAsync(new ToolCall { Id = "shorten", Name = "urban_extend_shorten_graph",
                 Arguments = JsonDocument.Parse("{\"scope\": \"all\", \"amount_meters\": -5}").RootElement }).Result;
             Assert.False(string.IsNullOrEmpty(shortened.Content));
             Assert.Equal(8, Run("urban_get_metrics", "{}").GetProperty("Metrics").GetProperty("BuildingCount").GetInt32());
+        }
+
+        [Fact]
+        public void SetbacksAndOverhangsChangeExactlyTheStoreysNamed()
+        {
+            Run("create_rectangle", "{\"corner_x\": 0, \"corner_y\": 0, \"width\": 150, \"depth\": 100}");
+            double storey = Run("urban_regenerate", "{\"scope\": \"all\", \"typology\": \"detached\"}").Deserialize<MasterplanRegenerationResult>().NewMetrics.TotalGFA / 5;
+            Run("urban_create_overhangs", "{\"scope\": \"all\", \"overhang_distance\": 1, \"levels\": [2, 3, 4]}");
+            double grown = (Run("urban_get_metrics", "{}").GetProperty("Metrics").GetProperty("TotalGFA").GetDouble() - 2 * storey) / 3;
+            Run("urban_create_setbacks", "{\"scope\": \"all\", \"setback_distance\": 1, \"levels\": [3, 4]}");
+            // the outline buildings' five storeys: 0 and 1 as built, 2 grown, 3 and 4 grown and set back again
+            Assert.Equal(4 * storey + grown, Run("urban_get_metrics", "{}").GetProperty("Metrics").GetProperty("TotalGFA").GetDouble(), 2);
         }
     }
 }

@@ -63,6 +63,24 @@ namespace PelriLin.Host
             {
                 int before = building.StoreyCount;
                 if (!building.SetStoreyCount(before + levelDelta)) return 0;
+                // the added levels take the given height, and what each added storey holds is laid on its level
+                for (int level = before; levelDelta > 0 && level < building.levels.Count; level++)
+                {
+                    if (level > before && levelHeight > 0) building.levels[level] = building.levels[level - 1] + levelHeight.Value;
+                    double z = building.levels[level];
+                    if (building is ABuildingGraph graph && level < building.StoreyCount)
+                        foreach (var lines in new[] { graph.GetLevelCirculation()[level], graph.GetLevelOffsets()[level] })
+                            for (int i = 0; i < lines.Count; i++)
+                                lines[i] = new Line(new Point3d(lines[i].From.X, lines[i].From.Y, z), new Point3d(lines[i].To.X, lines[i].To.Y, z));
+                    if (building is ABuildingLevelOutline outline)
+                        foreach (var curves in new[] { outline.levelOutlines, outline.circulationOutlines, outline.unitDivisionBoundaries })
+                            if (curves != null && level < curves.Count) curves[level].ForEach(c => c.Transform(Transform.Translation(0, 0, z - c.PointAtStart.Z)));
+                }
+                if (levelDelta > 0 && building is ABuildingLevelOutline lifted)
+                {
+                    lifted.facadeOutlines = null;
+                    lifted.UpdateLevelBoundaries();
+                }
                 return Math.Abs(building.StoreyCount - before);
             });
         }
@@ -225,12 +243,13 @@ namespace PelriLin.Host
 
         public MasterplanRegenerationResult RegenerateMasterplan(MasterplanParametersData? parameters = null)
         {
-            if (parameters != null) Merge(parameters);
             var site = FindSite();
             if (site == null)
                 return new MasterplanRegenerationResult { Message = "No site outline", ErrorDetails = "No closed planar curve in the document to use as site outline." };
-            if (!Enum.TryParse(_parameters.Typology, out EUrbanTypology typology))
-                return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{_parameters.Typology}'." };
+            var typologyName = string.IsNullOrEmpty(parameters?.Typology) ? _parameters.Typology : parameters.Typology;
+            if (!Enum.TryParse(typologyName, out EUrbanTypology typology))
+                return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{typologyName}'." };
+            if (parameters != null) Merge(parameters);
 
             // blocks of about one maximum building length square, streets between them
             var blocks = ACoGenParcels.CoGenerate(site, null, _parameters.MaxBuildingLength * _parameters.MaxBuildingLength / 1.4, new CoGenOptions());
@@ -379,7 +398,11 @@ namespace PelriLin.Host
             }
             if (building is not ABuildingLevelOutline outline) return -1;
             int affected = 0;
-            foreach (int level in selected)
+            // storey s is where level outlines s and s + 1 meet: an overhang grows every outline of a storey given,
+            // a setback shrinks only the outlines that no other storey takes
+            foreach (int level in Enumerable.Range(0, outline.levelOutlines.Count).Where(k => distance > 0
+                ? selected.Contains(k - 1) || selected.Contains(k)
+                : (k == 0 || selected.Contains(k - 1)) && (k == building.StoreyCount || selected.Contains(k))))
             {
                 var offsets = outline.levelOutlines[level].Select(c => Grow(c, distance)).ToList();
                 if (offsets.Any(c => c == null)) continue;
@@ -387,7 +410,7 @@ namespace PelriLin.Host
                 affected++;
             }
             outline.CreateFacadeOutlines();
-            return affected;
+            return affected > 0 ? selected.Length : 0;
         }
 
         private static Curve Grow(Curve curve, double distance)

@@ -463,6 +463,10 @@ namespace TelmeLor.Architecture
 
                 if (pts.Count > 1)
                 {
+                    if (pts.Count > 2 && pts[0].DistanceTo(pts[pts.Count - 1]) > tolerance)
+                    {
+                        pts.Add(pts[0]);
+                    }
                     Polyline pl = new Polyline(pts.ToArray());
                     if (simplify)
                     {
