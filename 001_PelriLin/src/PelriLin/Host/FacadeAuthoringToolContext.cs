@@ -252,9 +252,9 @@ namespace PelriLin.Host
             foreach (var face in faces)
             {
                 int buildingId = face.Building.buildingId;
-                foreach (var old in Baked(component, new FacadeTarget { BuildingIds = new[] { buildingId }, LevelsMask = new[] { face.Level },
-                             UnitsMask = new[] { face.Unit }, IdsMask = new[] { face.FaceId } }).Where(o => Stack(o) == target.Layer).ToList())
-                    Doc.Objects.Delete(old.Id, true);
+                var old = Baked(component, new FacadeTarget { BuildingIds = new[] { buildingId }, LevelsMask = new[] { face.Level },
+                             UnitsMask = new[] { face.Unit }, IdsMask = new[] { face.FaceId } }).Where(o => Stack(o) == target.Layer).ToList();
+                int before = count;
                 double field = 0;
                 if (_fields.TryGetValue(buildingId, out var attractors))
                     field = attractors.GetNormalizedValueAt(face.Host.PointAtNormalizedLength(0.5) + Vector3d.ZAxis * (face.Height / 2));
@@ -264,6 +264,7 @@ namespace PelriLin.Host
                     count++;
                     baked.Add(buildingId);
                 }
+                if (count > before) old.ForEach(o => Doc.Objects.Delete(o.Id, true));
             }
             return Done(count > 0, count, baked.ToArray(), count > 0
                 ? $"{count} {component} elements baked on {faces.Count} facade faces."
@@ -278,17 +279,18 @@ namespace PelriLin.Host
             foreach (var building in Buildings(target.BuildingIds))
             {
                 if (building.GetFacadeOutlines() == null && building is ABuildingLevelOutline outline) outline.CreateFacadeOutlines();
-                foreach (var old in Baked("railings", new FacadeTarget { BuildingIds = new[] { building.buildingId }, LevelsMask = target.LevelsMask })
-                             .Where(o => Stack(o) == target.Layer).ToList())
-                    Doc.Objects.Delete(old.Id, true);
+                var old = Baked("railings", new FacadeTarget { BuildingIds = new[] { building.buildingId }, LevelsMask = target.LevelsMask })
+                             .Where(o => Stack(o) == target.Layer).ToList();
+                int before = count;
                 foreach (var railing in build(building).Values.SelectMany(list => list))
                 {
                     double height = building.levels[railing.Level + 1] - building.levels[railing.Level];
                     if (!Bake(building.buildingId, railing.Level, null, railing.FaceIndex, railing.Geometry.GetBoundingBox(true).Diagonal.Length, height,
-                            "railings", railing.DorsaroType, target.Layer, railing.Geometry, material, null)) continue;
+                            "railings", railing.DorsaroType, target.Layer, railing.Geometry, railing.DorsaroType == "RailingPanel" ? material : null, null)) continue;
                     count++;
                     baked.Add(building.buildingId);
                 }
+                if (count > before) old.ForEach(o => Doc.Objects.Delete(o.Id, true));
             }
             return Done(count > 0, count, baked.ToArray(), count > 0
                 ? $"{count} railing elements baked along the open slab edges."
@@ -339,7 +341,7 @@ namespace PelriLin.Host
             for (int level = 0; building.levels != null && level < building.levels.Count - 1; level++)
             {
                 double height = building.levels[level + 1] - building.levels[level];
-                var outlines = building.GetLevelOutlineByLevel(level) ?? new List<Curve>();
+                var outlines = building.GetLevelFacadeOutlineByLevel(level) ?? new List<Curve>();
                 var units = building.units != null && level < building.units.Count ? building.units[level] : null;
                 var unitEdges = units != null && units.Count > 0
                     ? units.Select(u => u.GetFacadeSegments().Select(s => (Curve)new LineCurve(s)).ToList()).ToList()
@@ -356,7 +358,7 @@ namespace PelriLin.Host
         }
 
         /// <summary>Turns the host so that its right side (tangent x Z, where AFacade builds) points out of the level outline.</summary>
-        private static Curve Outward(Curve host, List<Curve> outlines)
+        internal static Curve Outward(Curve host, List<Curve> outlines)
         {
             var tangent = host.PointAtEnd - host.PointAtStart;
             var right = Vector3d.CrossProduct(tangent, Vector3d.ZAxis);

@@ -2,6 +2,7 @@ using PelriLin.Tools.Building;
 using PelriLin.Tools.Facade;
 using Rhino;
 using Rhino.Geometry;
+using TelmeLor.Architecture;
 
 namespace PelriLin.Host
 {
@@ -9,7 +10,7 @@ namespace PelriLin.Host
     /// Facade queries on the facade elements baked into the active document (meshes on the
     /// Architecture::FacadeComponents layers that carry a building id): their user-string metadata plus the
     /// pseudo-key "layer" (the material-category sub-layer) can be filtered, grouped and listed, and their
-    /// meshes measured. Directions are taken outward from the building's footprint centre.
+    /// meshes measured. Directions are those of the facade face each element was made on.
     /// </summary>
     public class FacadeQueryToolContext : IFacadeQueryToolContext
     {
@@ -42,13 +43,13 @@ namespace PelriLin.Host
 
         public List<FacadeGeometryInfo> GetGeometryInfo(int buildingId, Dictionary<string, string>? filters = null)
         {
-            var centre = _buildings.GetCurrentBuilding(buildingId)?.GetFootprintCentre() ?? Point3d.Unset;
+            var building = _buildings.GetCurrentBuilding(buildingId);
             return Elements(buildingId, filters).Select(e =>
             {
                 var mass = AreaMassProperties.Compute(e.Mesh);
                 var centroid = mass?.Centroid ?? e.Mesh.GetBoundingBox(true).Center;
                 var box = e.Mesh.GetBoundingBox(true);
-                var normal = OutwardNormal(e.Mesh, centroid, centre);
+                var normal = OutwardNormal(building, int.Parse(e.Metadata["Dorsaro_Level"]), centroid);
                 return new FacadeGeometryInfo
                 {
                     Index = e.Index,
@@ -85,23 +86,16 @@ namespace PelriLin.Host
 
         private static double Area(Mesh mesh) => AreaMassProperties.Compute(mesh)?.Area ?? 0;
 
-        /// <summary>Area-weighted mean of the horizontal face normals that point away from the footprint centre.</summary>
-        private static Vector3d OutwardNormal(Mesh mesh, Point3d centroid, Point3d centre)
+        /// <summary>The outward normal of the face the element was made on: the segment of the level's facade outline nearest the element.</summary>
+        private static Vector3d OutwardNormal(ABuildingBase? building, int level, Point3d centroid)
         {
-            var away = centre.IsValid ? centroid - centre : Vector3d.Zero;
-            away.Z = 0;
-            var sum = Vector3d.Zero;
-            foreach (var face in mesh.Faces)
-            {
-                var a = mesh.Vertices.Point3dAt(face.A);
-                var areaVector = Vector3d.CrossProduct(mesh.Vertices.Point3dAt(face.B) - a, mesh.Vertices.Point3dAt(face.C) - a);
-                if (face.IsQuad)
-                    areaVector += Vector3d.CrossProduct(mesh.Vertices.Point3dAt(face.C) - a, mesh.Vertices.Point3dAt(face.D) - a);
-                areaVector.Z = 0;
-                if (away.IsZero || areaVector * away > 0) sum += areaVector;
-            }
-            sum.Unitize();
-            return sum;
+            var outlines = building?.GetLevelFacadeOutlineByLevel(level) ?? new List<Curve>();
+            var face = outlines.SelectMany(c => c.DuplicateSegments()).MinBy(s => s.ClosestPoint(centroid, out var t) ? s.PointAt(t).DistanceTo(centroid) : double.MaxValue);
+            if (face == null) return Vector3d.Zero;
+            var host = FacadeAuthoringToolContext.Outward(face, outlines);
+            var normal = Vector3d.CrossProduct(host.PointAtEnd - host.PointAtStart, Vector3d.ZAxis);
+            normal.Unitize();
+            return normal;
         }
 
         private static double[] ToArray(Point3d p) => new[] { p.X, p.Y, p.Z };

@@ -1122,6 +1122,7 @@ namespace TelmeLor.Architecture
 
                 double angleRad = RhinoMath.ToRadians(angleDeg);
                 var vecDir = outPerimPts[1] - outPerimPts[0];
+                vecDir.Unitize();
                 Vector3d vDepthZ = vecDir * (depth * Math.Sin(angleRad));
                 Vector3d vDepthD = facadeNormal * (depth * Math.Cos(angleRad));
                 Transform tDepthZ = Transform.Translation(vDepthZ);
