@@ -76,5 +76,25 @@ namespace Dorsaro.Tests
             Assert.Equal(24, Created("remove_facade_components", "{\"component\": \"horizontal_louvers\", \"building_ids\": [12]}"));
             Assert.Equal(0, Run("scan_facade_elements", "{\"building_id\": 12}").GetProperty("element_count").GetInt32());
         }
+
+        [Fact]
+        public async Task AFailedCreateKeepsTheComponentsThere()
+        {
+            HandOver(13);
+            Assert.Equal(24, Created("create_solid_panel", "{\"levels\": [0], \"division_distance\": 4.5}"));
+            var call = new ToolCall { Id = "w", Name = "create_window_panel", Arguments = JsonDocument.Parse("{\"levels\": [0], \"division_distance\": 4.5, \"window_width\": 5}").RootElement };
+            Assert.False((await _plugIn.Tools.ExecuteAsync(call)).Success);
+            Assert.Equal(24, Run("scan_facade_elements", "{\"building_id\": 13}").GetProperty("element_count").GetInt32());
+        }
+
+        [Fact]
+        public void TiltedVerticalLouversKeepTheirDepth()
+        {
+            HandOver(14);
+            Assert.Equal(1, Created("create_vertical_louvers", "{\"levels\": [0], \"ids\": [0], \"division_distance\": 4.5, \"separation\": 3, \"depth\": 0.3, \"angle\": 30}"));
+            var fin = Run("query_facade_geometry", "{\"building_id\": 14}").GetProperty("geometries")[0];
+            var (min, max) = (fin.GetProperty("BboxMin"), fin.GetProperty("BboxMax"));
+            Assert.All(new[] { 0, 1 }, i => Assert.InRange(max[i].GetDouble() - min[i].GetDouble(), 0, 0.3));
+        }
     }
 }
