@@ -66,7 +66,7 @@ namespace Dorsaro.Tests
         public void GeometryEditsReshapeTheChosenLevelOutlines()
         {
             Run("create_setback", "{\"building_id\": 0, \"setback_distance\": 2, \"levels\": [2], \"direction\": \"north\"}");
-            Assert.Equal(new double[] { 600, 600, 540, 540 }, LevelAreas());
+            Assert.Equal(new double[] { 600, 600, 600, 540 }, LevelAreas());
 
             Run("chamfer_building_corners", "{\"building_id\": 0, \"distance\": 1, \"levels\": [0]}");
             Assert.Equal(598, LevelAreas()[0], 2);
@@ -74,6 +74,13 @@ namespace Dorsaro.Tests
             var filleted = Run("fillet_building_corners", "{\"building_id\": 0, \"radius\": 2, \"levels\": [2]}");
             Assert.Equal(540 - (4 - Math.PI) * 4, LevelAreas()[3], 0.5);
             Assert.Equal(1, filleted.GetProperty("affectedLevels").GetInt32());
+        }
+
+        [Fact]
+        public void ASetbackChangesOnlyTheChosenStoreys()
+        {
+            var setback = Run("create_setback", "{\"building_id\": 0, \"setback_distance\": 2, \"levels\": [1, 2], \"direction\": \"north\"}");
+            Assert.Equal(600 + 2 * 540, setback.GetProperty("newTotalGFA").GetDouble(), 1);
         }
 
         [Fact]

@@ -70,9 +70,11 @@ namespace Rhino.Geometry
         {
             var points = new List<Point3d> { PointAt(t0) };
             var ts = new List<double> { t0 };
+            var end = PointAt(t1);
+            // A vertex that a trim parameter lands on (up to rounding) is already the piece's start or end.
             for (int i = 0; i < _t.Count; i++)
-                if (_t[i] > t0 && _t[i] < t1) { points.Add(_points[i]); ts.Add(_t[i]); }
-            points.Add(PointAt(t1));
+                if (_t[i] > t0 && _t[i] < t1 && _points[i].DistanceTo(points[^1]) > 1e-10 && _points[i].DistanceTo(end) > 1e-10) { points.Add(_points[i]); ts.Add(_t[i]); }
+            points.Add(end);
             ts.Add(t1);
             return new PolylineCurve(points, ts);
         }

@@ -125,6 +125,17 @@ namespace PelriLin.Host
         public List<AuthoredCurveResult> FilletCurveCorners(string guid, double radius, bool deleteInput)
         {
             var curve = FindCurve(guid, out var id);
+            if (curve != null && curve.TryGetPolyline(out var polyline))
+            {
+                // The radius is clamped to what the edges next to each corner allow: an arc takes at most half of an edge.
+                var edges = polyline.GetSegments().Where(s => s.Length > Tolerance).ToList();
+                foreach (var (a, b) in edges.Zip(edges.Skip(1).Concat(curve.IsClosed ? edges.Take(1) : Enumerable.Empty<Line>())))
+                {
+                    double half = Vector3d.VectorAngle(a.Direction, b.Direction) / 2;
+                    if (half > Doc.ModelAngleToleranceRadians / 2 && half < (Math.PI - Doc.ModelAngleToleranceRadians) / 2)
+                        radius = Math.Min(radius, Math.Min(a.Length, b.Length) / 2 / Math.Tan(half) * (1 - 1e-9));
+                }
+            }
             var filleted = curve == null ? null : Curve.CreateFilletCornersCurve(curve, radius, Tolerance, Doc.ModelAngleToleranceRadians);
             if (filleted == null) return new List<AuthoredCurveResult>();
             if (deleteInput) Doc.Objects.Delete(id, true);

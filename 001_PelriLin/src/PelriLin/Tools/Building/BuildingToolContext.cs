@@ -779,6 +779,17 @@ namespace PelriLin.Tools.Building
                     outline.facadeOutlines = null;
                     outline.UpdateLevelBoundaries();
                 }
+                else if (b is ABuildingGraph graph && levelHeight != null)
+                {
+                    for (int k = storeys + 1; k <= storeys + count; k++)
+                    {
+                        var lift = Transform.Translation(0, 0, graph.levels[k - 1] + levelHeight.Value - graph.levels[k]);
+                        graph.levels[k] = graph.levels[k - 1] + levelHeight.Value;
+                        foreach (var lines in new[] { graph.GetLevelCirculation(), graph.GetLevelOffsets() }.Where(l => l != null && k < l.Count))
+                            lines[k] = lines[k].Select(line => { line.Transform(lift); return line; }).ToList();
+                    }
+                    graph.UpdateLevelBoundaries();
+                }
                 return (count, $"Added {count} levels");
             });
 
@@ -829,7 +840,8 @@ namespace PelriLin.Tools.Building
 
         /// <summary>
         /// Changes the outlines of the given storeys (all when null): each storey's floor and
-        /// ceiling outline, then lets the building rebuild its units on the new outlines.
+        /// ceiling outline, so that no other storey's footprint (its floor outline meeting its
+        /// ceiling outline) changes, then lets the building rebuild its units on the new outlines.
         /// </summary>
         private GeometryModificationResult ReshapeOutlines(int buildingId, int[]? storeys, string message, Func<Polyline, Polyline> reshape) =>
             Modify(buildingId, b =>
@@ -840,15 +852,26 @@ namespace PelriLin.Tools.Building
                 var bad = chosen.Where(s => s < 0 || s >= count).ToList();
                 if (bad.Count > 0)
                     throw new ArgumentException($"Levels [{string.Join(", ", bad)}] do not exist (0 to {count - 1}).");
+                int changed = 0;
                 foreach (int k in chosen.SelectMany(s => new[] { s, s + 1 }).Distinct())
+                {
+                    // A level's outline bounds the storey below it and the one above it: it shrinks only when both are chosen.
+                    bool shared = !((k == 0 || chosen.Contains(k - 1)) && (k == count || chosen.Contains(k)));
                     outline.levelOutlines[k] = outline.levelOutlines[k].Select(c =>
                     {
                         var polyline = ToPolyline(c);
                         if (polyline == null || !polyline.IsClosed) return c;
                         if (AFnPolyline.SignedAreaXY(polyline) < 0) polyline.Reverse();
                         var reshaped = reshape(polyline);
-                        return reshaped != null && reshaped.IsValid ? (Curve)new PolylineCurve(reshaped) : c;
+                        double growth = reshaped != null && reshaped.IsValid ? AFnPolyline.SignedAreaXY(reshaped) - AFnPolyline.SignedAreaXY(polyline) : 0;
+                        if (Math.Abs(growth) <= Tolerance || (growth < 0 && shared)) return c;
+                        changed++;
+                        return (Curve)new PolylineCurve(reshaped);
                     }).ToList();
+                }
+                if (changed == 0)
+                    throw new InvalidOperationException($"Nothing changed: the outlines of levels [{string.Join(", ", chosen)}] keep their shape " +
+                        "(the size leaves no valid outline, or a storey shares its floor and ceiling outlines with storeys not chosen).");
                 outline.facadeOutlines = null;
                 outline.UpdateLevelBoundaries();
                 return (chosen.Length, message);

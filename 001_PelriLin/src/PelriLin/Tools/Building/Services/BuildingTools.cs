@@ -154,7 +154,7 @@ public class FilletCornersTool
                 ["levels"] = new()
                 {
                     Type = "array",
-                    Description = "Optional: 0-based story indices to fillet (0 = ground floor, level_count-1 = top floor). Each listed story has both its floor and ceiling outline corners rounded. Do NOT use level_count — valid range is 0 to level_count-1. If omitted, all levels are filleted. For 'fillet from level N upwards', pass [N, N+1, …, level_count-1].",
+                    Description = "Optional: 0-based story indices to fillet (0 = ground floor, level_count-1 = top floor). Only the listed stories change; a story between two unlisted ones shares its outlines with them and cannot change alone. Do NOT use level_count — valid range is 0 to level_count-1. If omitted, all levels are filleted. For 'fillet from level N upwards', pass [N, N+1, …, level_count-1].",
                     Items = new JsonSchema { Type = "integer" }
                 }
             },
@@ -612,7 +612,7 @@ public class ChamferCornersTool
                 ["levels"] = new()
                 {
                     Type = "array",
-                    Description = "Optional: 0-based story indices to chamfer (0 = ground floor, level_count-1 = top floor). Each listed story has both its floor and ceiling outline corners beveled. Do NOT use level_count — valid range is 0 to level_count-1. If omitted, all levels are chamfered. For 'chamfer from level N upwards', pass [N, N+1, …, level_count-1].",
+                    Description = "Optional: 0-based story indices to chamfer (0 = ground floor, level_count-1 = top floor). Only the listed stories change; a story between two unlisted ones shares its outlines with them and cannot change alone. Do NOT use level_count — valid range is 0 to level_count-1. If omitted, all levels are chamfered. For 'chamfer from level N upwards', pass [N, N+1, …, level_count-1].",
                     Items = new JsonSchema { Type = "integer" }
                 }
             },
