@@ -55,6 +55,7 @@ string HandOverBuilding(string type, IEnumerable<string> guids)
         _ => null
     };
     if (building == null) return $"Unknown building type '{type}' (outline, level_outline or graph).";
+    building.CreateUnits<AUnit>();
     plugIn.Building.SetCurrentBuilding(building);
     return $"Building {nextBuildingId++} ({type}) handed to the agent.";
 }

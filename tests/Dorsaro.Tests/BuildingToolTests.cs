@@ -120,5 +120,33 @@ namespace Dorsaro.Tests
             var query = await _plugIn.Tools.ExecuteAsync(new ToolCall { Id = "q", Name = "query_walls_data", Arguments = JsonDocument.Parse("{\"building_id\": 7}").RootElement });
             Assert.False(query.Success);
         }
+
+        [Fact]
+        public void UnitMixesKeepTheFacadesOfTheUnitsTheyRetype()
+        {
+            (string?, double, bool)[] Facades() => Run("query_units_data", "{\"building_id\": 0}").GetProperty("units").EnumerateArray()
+                .Select(u => (u.GetProperty("facade_orientation").GetString(), u.GetProperty("facade_length").GetDouble(), u.GetProperty("is_corner").GetBoolean())).ToArray();
+            var before = Facades();
+            Call("compute_unit_mix", "{\"unit_types\": [\"residential\", \"commercial\"], \"ratios\": [0.5, 0.5]}");
+            Assert.Contains(before, f => f.Item2 > 0 && f.Item3);
+            Assert.Equal(before, Facades());
+        }
+
+        [Fact]
+        public void SizeMixesOnASteppedBuildingFillEachStoreyFootprint()
+        {
+            Curve Rectangle(double width, double z) =>
+                new PolylineCurve(new[] { new Point3d(0, 0, z), new Point3d(width, 0, z), new Point3d(width, 20, z), new Point3d(0, 20, z), new Point3d(0, 0, z) });
+            var stepped = new ABuildingLevelOutline(new List<Curve> { Rectangle(30, 0), Rectangle(30, 3.5), Rectangle(24, 7), Rectangle(24, 10.5) }, new List<Curve>(), new List<Curve>(), 0);
+            stepped.CreateUnits<AUnit>();
+            _plugIn.Building.SetCurrentBuilding(stepped);
+
+            Call("apply_unit_size_mix", "{\"buckets\": [{\"min_area\": 20, \"max_area\": 60, \"ratio\": 0.5}, {\"min_area\": 60, \"max_area\": 150, \"ratio\": 0.5}]}");
+            var metrics = Run("query_building_metrics", "{\"building_id\": 0}");
+            Assert.InRange(metrics.GetProperty("nsa").GetDouble(), 1, metrics.GetProperty("gfa").GetDouble() + 0.01);
+            var byLevel = Run("query_units_data", "{\"building_id\": 0}").GetProperty("summary").GetProperty("by_level");
+            Assert.InRange(byLevel.GetProperty("1").GetProperty("total_area").GetDouble(), 1, 480.01);
+            Assert.DoesNotContain("Level 3:", Call("query_building_context", "{\"building_id\": 0}").Content);
+        }
     }
 }

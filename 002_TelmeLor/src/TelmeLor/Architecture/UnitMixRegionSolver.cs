@@ -164,7 +164,7 @@ namespace TelmeLor.Architecture
             if (!anyCorner) return null;
 
             var outUnits = new List<List<AUnit>>(b.levels.Count);
-            for (int i = 0; i < b.levels.Count; i++) outUnits.Add(new List<AUnit>());
+            for (int i = 0; i < b.levels.Count - 1; i++) outUnits.Add(new List<AUnit>());
 
             foreach (var parent in parents)
             {
@@ -294,7 +294,7 @@ namespace TelmeLor.Architecture
                 var facadeRefs = BuildFacadeReferenceCurvesForMix(b, levelOutlines, levelIdx, levelZRef, tol);
                 var circRefs = BuildCirculationReferenceCurvesForMix(circOutlines, levelIdx, levelZRef, tol);
                 var facadeSps = UnitRegionArrangement.ProjectCurvesToPlane(
-                    (levelOutlines[levelIdx] ?? new List<Curve>()).Where(c => c != null && c.IsClosed), sharedPlane);
+                    b.GetUnitFootprintAtStory(levelIdx, tol).Where(c => c != null && c.IsClosed), sharedPlane);
                 var circSps = UnitRegionArrangement.ProjectCurvesToPlane(
                     ((circOutlines != null && levelIdx < circOutlines.Count)
                         ? circOutlines[levelIdx] : new List<Curve>()).Where(c => c != null && c.IsClosed), sharedPlane);

@@ -428,8 +428,11 @@ namespace PelriLin.Tools.Building
         private static void Retype(ABuildingBase building, AUnit unit, EUnitType type)
         {
             var level = building.units.First(l => l.Contains(unit));
-            level[level.IndexOf(unit)] = ABuildingBase.CreateUnitOfType(type, unit.GetBrep(),
+            var retyped = ABuildingBase.CreateUnitOfType(type, unit.GetBrep(),
                 unit.GetCirculationPolyline(false), unit.GetFacadePolyline(), unit.height, unit.level, unit.id, building.buildingId);
+            retyped.SetFacadeSegments(unit.GetFacadeSegments());
+            retyped.SetCirculationSegments(unit.GetCirculationSegments());
+            level[level.IndexOf(unit)] = retyped;
         }
 
         private static bool IsAssignable(AUnit unit) => unit != null && unit is not AUnitCore && unit.type != EUnitType.circulation;
@@ -560,6 +563,7 @@ namespace PelriLin.Tools.Building
             var b = GetCurrentBuilding(buildingId);
             for (int i = 0; b?.units != null && i < b.units.Count; i++)
             {
+                foreach (var unit in b.units[i].Where(u => u != null && u.spaceMesh == null)) unit.CreateDefaultSpaceMesh();
                 foreach (var unit in b.units[i].Where(u => u?.doorTransforms != null))
                 {
                     foreach (var door in unit.doorTransforms)
