@@ -71,19 +71,34 @@ namespace Dorsaro.Tests
             Assert.Contains(RhinoDoc.ActiveDoc.Objects, o => o.Attributes.Name == "Dorsaro_Wall_DoubleBed");
             Assert.True(PoseCount("Dorsaro_Wall_DoubleBed") < poses);
 
-            var schema = Run("get_layout_schema", "{}");
-            Assert.Equal(1, schema.GetProperty("totalUnits").GetInt32());
-            Assert.Equal(rooms.Count, schema.GetProperty("totalRooms").GetInt32());
-            var unit = Run("scan_unit_layouts", "{\"min_bedrooms\": 1}").GetProperty("units")[0];
+            var unit = Run("scan_unit_layouts", "{\"level\": 0}").GetProperty("units")[0];
+            Assert.Equal(0, unit.GetProperty("unit_id").GetInt32());
+            Assert.Equal(rooms.Count, unit.GetProperty("room_count").GetInt32());
             Assert.Equal(rooms.Count(r => r.GetProperty("roomType").GetString() == "bedroom"), unit.GetProperty("bedroom_count").GetInt32());
-            var areas = Run("compute_room_areas", "{\"group_by\": \"room_type\"}");
-            Assert.Equal(rooms.Where(r => r.GetProperty("roomType").GetString() == "bedroom").Sum(r => r.GetProperty("areaM2").GetDouble()),
-                areas.GetProperty("areas").GetProperty("bedroom").GetDouble(), 1);
-            Assert.Equal(unit.GetProperty("unit_area_m2").GetDouble(), areas.GetProperty("grandTotalM2").GetDouble(), 1);
 
             Run("clear_furniture", $"{{{Unit}}}");
             Assert.DoesNotContain(RhinoDoc.ActiveDoc.Objects, o => o.Attributes.Name == "Dorsaro_Wall_DoubleBed");
             Assert.Equal(poses, PoseCount("Dorsaro_Wall_DoubleBed"));
+        }
+
+        [Fact]
+        public void QueriesSeeEveryUnitOfAFreshBuildingWithItsRooms()
+        {
+            int units = Run("query_units_data", "{\"building_id\": 0}").GetProperty("units").EnumerateArray().Count(u => u.GetProperty("type").GetString() != "circulation");
+            var scan = Run("scan_unit_layouts", "{}").GetProperty("units").EnumerateArray().ToList();
+            Assert.Equal(units, scan.Count);
+            Assert.Equal(scan.Sum(u => u.GetProperty("room_count").GetInt32()), Run("get_layout_schema", "{}").GetProperty("totalRooms").GetInt32());
+            Assert.Equal(scan.Sum(u => u.GetProperty("unit_area_m2").GetDouble()),
+                Run("compute_room_areas", "{\"group_by\": \"room_type\"}").GetProperty("grandTotalM2").GetDouble(), 1);
+        }
+
+        [Fact]
+        public void ItemsChosenInOneCallAreCheckedAgainstEachOther()
+        {
+            var wardrobe = "{\"candidate_id\": \"Dorsaro_Wall_Wardrobe\", \"pose_index\": 0, \"room_type\": \"bedroom\"}";
+            var placed = Run("apply_furniture_placement", $"{{{Unit}, \"placements\": [{wardrobe}, {wardrobe}]}}");
+            Assert.Equal(1, placed.GetProperty("PlacedCount").GetInt32());
+            Assert.Contains("colliding with an item chosen before it: Dorsaro_Wall_Wardrobe#0", placed.GetProperty("Message").GetString());
         }
 
         [Fact]

@@ -1,12 +1,13 @@
 using PelriLin.Tools.Building;
 using PelriLin.Tools.Layout;
+using TelmeLor;
 using TelmeLor.Architecture;
 
 namespace PelriLin.Host
 {
     /// <summary>
-    /// Read-only layout queries on the buildings held by the building context: every unit that has been laid out
-    /// (has rooms) is described by its type, area and rooms; bedrooms are its rooms of type "bedroom".
+    /// Layout queries on the buildings held by the building context: every unit that takes a layout (all but
+    /// circulation), laid out as the layout tools do, is described by its type, area and rooms; bedrooms are its rooms of type "bedroom".
     /// A building id of null means every building.
     /// </summary>
     public class LayoutQueryToolContext : ILayoutQueryToolContext
@@ -56,7 +57,7 @@ namespace PelriLin.Host
             var layouts = new List<UnitLayoutData>();
             foreach (var building in buildings.Where(b => b?.units != null))
                 for (int level = 0; level < building.units.Count; level++)
-                    foreach (var unit in building.units[level].Where(u => u?.rooms != null && u.rooms.Count > 0))
+                    foreach (var unit in building.units[level].Where(u => u != null && u.type != EUnitType.circulation).Select(LayoutToolContext.LaidOutUnit).Where(u => u.rooms != null && u.rooms.Count > 0))
                     {
                         var rooms = unit.rooms.Select((room, i) => new RoomData
                         {

@@ -109,16 +109,19 @@ namespace PelriLin.Host
             var unit = LaidOutUnit(buildingId, level, unitId);
             if (unit == null) return new FurniturePlacementResult { Message = $"No unit {unitId} on level {level} of building {buildingId}." };
 
-            // Poses are looked up against the furniture placed before this call, as generate/score saw them.
+            // Poses are looked up against the furniture placed before this call, as generate/score saw them,
+            // and each is checked against those chosen before it in this call.
             var chosen = new List<(PlacementPose Pose, string RoomType)>();
             var skipped = new List<string>();
+            var colliding = new List<string>();
             foreach (var selection in placements)
             {
-                var features = Features(unit, selection.RoomType, selection.RoomIndex >= 0 ? selection.RoomIndex : null);
                 var block = _catalog.GetById(selection.CandidateId);
+                var features = Features(unit, selection.RoomType ?? (selection.RoomIndex >= 0 ? null : block?.RoomType), selection.RoomIndex >= 0 ? selection.RoomIndex : null);
                 var pose = features == null || block == null ? null
                     : Poses(unit, block, features).FirstOrDefault(p => p.PoseIndex == selection.PoseIndex);
                 if (pose == null) skipped.Add($"{selection.CandidateId}#{selection.PoseIndex}");
+                else if (_poseGenerator.PruneCollisions(new List<PlacementPose> { pose }, chosen.Select(c => c.Pose).ToList()).Count == 0) colliding.Add($"{selection.CandidateId}#{selection.PoseIndex}");
                 else chosen.Add((pose, features.RoomType));
             }
 
@@ -140,7 +143,8 @@ namespace PelriLin.Host
             result.PlacedCount = result.PlacedItems.Count;
             result.Success = result.PlacedCount > 0;
             result.Message = $"Placed {result.PlacedCount} of {placements.Count} item(s)" +
-                (skipped.Count > 0 ? $"; no such room, block or pose: {string.Join(", ", skipped)}." : ".");
+                (skipped.Count > 0 ? $"; no such room, block or pose: {string.Join(", ", skipped)}" : "") +
+                (colliding.Count > 0 ? $"; colliding with an item chosen before it: {string.Join(", ", colliding)}" : "") + ".";
             return result;
         }
 
@@ -164,10 +168,11 @@ namespace PelriLin.Host
             return building.units[level].FirstOrDefault(u => u != null && u.id == unitId);
         }
 
+        private AUnit LaidOutUnit(int buildingId, int level, int unitId) => LaidOutUnit(FindUnit(buildingId, level, unitId));
+
         /// <summary>The unit with its rooms; a unit never laid out gets the layout solver's best layout.</summary>
-        private AUnit LaidOutUnit(int buildingId, int level, int unitId)
+        internal static AUnit LaidOutUnit(AUnit unit)
         {
-            var unit = FindUnit(buildingId, level, unitId);
             if (unit != null && unit.rooms == null)
                 unit.ApplyLayoutResult(new ALayoutSolver().Solve(unit, null, null));
             return unit;

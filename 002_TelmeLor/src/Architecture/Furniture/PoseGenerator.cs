@@ -387,7 +387,7 @@ namespace TelmeLor.Architecture.Furniture
         /// Prunes poses whose footprint overlaps with the ClearanceZone, or whose ClearanceZone overlaps
         /// with the Footprint, of any already-placed pose.
         /// </summary>
-        private List<PlacementPose> PruneCollisions(List<PlacementPose> poses, List<PlacementPose> placed)
+        public List<PlacementPose> PruneCollisions(List<PlacementPose> poses, List<PlacementPose> placed)
         {
             return poses.Where(p =>
             {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
 using SpatialSlur.Meshes;
+using SpatialSlur.Rhino;
 
 namespace TelmeLor.Architecture.Furniture
 {
@@ -268,7 +269,7 @@ namespace TelmeLor.Architecture.Furniture
             foreach (var face in unit.spaceMesh.Faces)
             {
                 string typeAttr = face.GetAttribute("type") as string;
-                if (typeAttr == room.type)
+                if (typeAttr == room.type && face.ToPolyline().SequenceEqual(room.boundary))
                 {
                     currentRoomFace = face;
                     break;
