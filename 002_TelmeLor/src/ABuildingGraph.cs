@@ -562,9 +562,10 @@ namespace TelmeLor.Architecture
             else // INCREASE
             {
                 // append upper levels by shifting the top level upward
-                Transform up = Transform.Translation(0.0, 0.0, storeyHeight);
                 for (int level = currentStoreys; level < storeys; level++)
                 {
+                    // the top storey's lines rise by its own height onto the new storey's floor
+                    Transform up = Transform.Translation(0.0, 0.0, levels[levels.Count - 1] - levels[levels.Count - 2]);
                     levels.Add(levels[levels.Count - 1] + storeyHeight);
                     List<Line> src = circulationGraph[circulationGraph.Count - 1];
                     List<Line> lineList = new List<Line>(src.Count);

@@ -99,6 +99,20 @@ namespace Dorsaro.Tests
         }
 
         [Fact]
+        public void LevelsAddedToAGraphBuildingTakeTheirHeightAndHoldUnits()
+        {
+            var graph = new ABuildingGraph(new List<Polyline> { new(new[] { new Point3d(0, 50, 0), new Point3d(40, 50, 0) }) },
+                2.0, 8.0, 5, 3.0, 4.0, 18.0, EBuildingType.double_loaded, 1);
+            graph.CreateUnits<AUnit>();
+            _plugIn.Building.SetCurrentBuilding(graph);
+            double storey = graph.GetBuildingGFA() / 5;
+            Run("add_building_levels", "{\"building_id\": 1, \"count\": 1, \"level_height\": 4}");
+            var plain = Run("add_building_levels", "{\"building_id\": 1, \"count\": 1}");
+            Assert.Equal(new[] { 0, 3, 6, 9, 12, 15, 19, 22.0 }, graph.levels);
+            Assert.Equal(7 * storey, plain.GetProperty("newTotalGFA").GetDouble(), 1);
+        }
+
+        [Fact]
         public void UnitMixesAssignTypesInTheGivenRatioAndRedivideBySize()
         {
             int residential = UnitCountByType()["residential"];

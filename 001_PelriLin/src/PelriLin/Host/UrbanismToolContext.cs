@@ -1,3 +1,4 @@
+using PelriLin.Tools.Building;
 using PelriLin.Tools.Urbanism;
 using Rhino;
 using Rhino.Geometry;
@@ -66,23 +67,12 @@ namespace PelriLin.Host
             {
                 int before = building.StoreyCount;
                 if (!building.SetStoreyCount(before + levelDelta)) return 0;
-                // the added levels take the given height, and what each added storey holds is laid on its level
-                for (int level = before; levelDelta > 0 && level < building.levels.Count; level++)
+                // the added levels take the given height, as the building tools' level heights do
+                if (levelDelta > 0 && levelHeight > 0)
                 {
-                    if (level > before && levelHeight > 0) building.levels[level] = building.levels[level - 1] + levelHeight.Value;
-                    double z = building.levels[level];
-                    if (building is ABuildingGraph graph && level < building.StoreyCount)
-                        foreach (var lines in new[] { graph.GetLevelCirculation()[level], graph.GetLevelOffsets()[level] })
-                            for (int i = 0; i < lines.Count; i++)
-                                lines[i] = new Line(new Point3d(lines[i].From.X, lines[i].From.Y, z), new Point3d(lines[i].To.X, lines[i].To.Y, z));
-                    if (building is ABuildingLevelOutline outline)
-                        foreach (var curves in new[] { outline.levelOutlines, outline.circulationOutlines, outline.unitDivisionBoundaries })
-                            if (curves != null && level < curves.Count) curves[level].ForEach(c => c.Transform(Transform.Translation(0, 0, z - c.PointAtStart.Z)));
-                }
-                if (levelDelta > 0 && building is ABuildingLevelOutline lifted)
-                {
-                    lifted.facadeOutlines = null;
-                    lifted.UpdateLevelBoundaries();
+                    BuildingToolContext.SetElevations(building, Enumerable.Range(before, levelDelta).ToDictionary(i => i, _ => levelHeight.Value));
+                    if (building is ABuildingLevelOutline outline) outline.facadeOutlines = null;
+                    building.UpdateLevelBoundaries();
                 }
                 return Math.Abs(building.StoreyCount - before);
             });

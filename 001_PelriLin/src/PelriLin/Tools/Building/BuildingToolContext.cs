@@ -846,26 +846,15 @@ namespace PelriLin.Tools.Building
                     throw new ArgumentException($"Source level {sourceLevel} does not exist (0 to {storeys - 1}).");
                 if (!b.SetStoreyCount(storeys + count))
                     throw new InvalidOperationException("The building could not change its storey count.");
-                if (b is ABuildingLevelOutline outline && (sourceLevel != null || levelHeight != null))
-                {
-                    if (sourceLevel != null)
-                        for (int k = storeys + 1; k <= storeys + count; k++)
-                            outline.levelOutlines[k] = Lift(outline.levelOutlines[sourceLevel.Value], outline.levels[k] - outline.levels[sourceLevel.Value]);
-                    if (levelHeight != null)
-                        SetElevations(outline, Enumerable.Range(storeys, count).ToDictionary(i => i, _ => levelHeight.Value));
-                    outline.facadeOutlines = null;
-                    outline.UpdateLevelBoundaries();
-                }
-                else if (b is ABuildingGraph graph && levelHeight != null)
-                {
+                if (b is ABuildingLevelOutline outline && sourceLevel != null)
                     for (int k = storeys + 1; k <= storeys + count; k++)
-                    {
-                        var lift = Transform.Translation(0, 0, graph.levels[k - 1] + levelHeight.Value - graph.levels[k]);
-                        graph.levels[k] = graph.levels[k - 1] + levelHeight.Value;
-                        foreach (var lines in new[] { graph.GetLevelCirculation(), graph.GetLevelOffsets() }.Where(l => l != null && k < l.Count))
-                            lines[k] = lines[k].Select(line => { line.Transform(lift); return line; }).ToList();
-                    }
-                    graph.UpdateLevelBoundaries();
+                        outline.levelOutlines[k] = Lift(outline.levelOutlines[sourceLevel.Value], outline.levels[k] - outline.levels[sourceLevel.Value]);
+                if (levelHeight != null)
+                    SetElevations(b, Enumerable.Range(storeys, count).ToDictionary(i => i, _ => levelHeight.Value));
+                if (sourceLevel != null || levelHeight != null)
+                {
+                    if (b is ABuildingLevelOutline changed) changed.facadeOutlines = null;
+                    b.UpdateLevelBoundaries();
                 }
                 return (count, $"Added {count} levels");
             });
@@ -988,7 +977,8 @@ namespace PelriLin.Tools.Building
             ?? throw new InvalidOperationException($"Building {b.buildingId} is a {b.buildingType} building; this change works on outline and level_outline buildings.");
 
         /// <summary>Gives the storeys their new floor-to-floor heights and moves every level's curves to its new elevation.</summary>
-        private static void SetElevations(ABuildingLevelOutline b, Dictionary<int, double> heights)
+        /// <summary>Gives storeys new heights: each level's outlines (or a graph building's corridor and offset lines) move with its elevation.</summary>
+        internal static void SetElevations(ABuildingBase b, Dictionary<int, double> heights)
         {
             var elevations = new List<double> { b.levels[0] };
             for (int i = 0; i < b.levels.Count - 1; i++)
@@ -996,9 +986,15 @@ namespace PelriLin.Tools.Building
             for (int k = 0; k < b.levels.Count; k++)
             {
                 double dz = elevations[k] - b.levels[k];
-                b.levelOutlines[k] = Lift(b.levelOutlines[k], dz);
-                if (b.circulationOutlines != null && k < b.circulationOutlines.Count) b.circulationOutlines[k] = Lift(b.circulationOutlines[k], dz);
-                if (b.unitDivisionBoundaries != null && k < b.unitDivisionBoundaries.Count) b.unitDivisionBoundaries[k] = Lift(b.unitDivisionBoundaries[k], dz);
+                if (b is ABuildingLevelOutline outline)
+                {
+                    outline.levelOutlines[k] = Lift(outline.levelOutlines[k], dz);
+                    if (outline.circulationOutlines != null && k < outline.circulationOutlines.Count) outline.circulationOutlines[k] = Lift(outline.circulationOutlines[k], dz);
+                    if (outline.unitDivisionBoundaries != null && k < outline.unitDivisionBoundaries.Count) outline.unitDivisionBoundaries[k] = Lift(outline.unitDivisionBoundaries[k], dz);
+                }
+                else if (b is ABuildingGraph graph)
+                    foreach (var lines in new[] { graph.GetLevelCirculation(), graph.GetLevelOffsets() }.Where(l => l != null && k < l.Count))
+                        lines[k] = lines[k].Select(line => { line.Transform(Transform.Translation(0, 0, dz)); return line; }).ToList();
                 b.levels[k] = elevations[k];
             }
         }
