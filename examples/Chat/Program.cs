@@ -1,7 +1,7 @@
 // The host's part of Dorsaro in a console: hands the language-model stand-in to the plug-in's start,
 // relays each typed line to the agent and prints its progress and reply.
 //   /urban on|off                  switches the agent between building and urban (masterplan) mode
-//   /building <type> <guid...>     builds a building (outline, level_outline or graph) from curves in the document
+//   /building <type> <guid...>     builds a building (outline, level_outline or graph) with its units from curves in the document
 using LanguageModel;
 using PelriLin.Host;
 using Rhino;
