@@ -391,11 +391,8 @@ namespace PelriLin.Host
             }
             if (building is not ABuildingLevelOutline outline) return -1;
             int affected = 0;
-            // storey s is where level outlines s and s + 1 meet: an overhang grows every outline of a storey given,
-            // a setback shrinks only the outlines that no other storey takes
-            foreach (int level in Enumerable.Range(0, outline.levelOutlines.Count).Where(k => distance > 0
-                ? selected.Contains(k - 1) || selected.Contains(k)
-                : (k == 0 || selected.Contains(k - 1)) && (k == building.StoreyCount || selected.Contains(k))))
+            // an overhang grows every outline of a storey given, a setback shrinks only the outlines that no other storey takes
+            foreach (int level in Enumerable.Range(0, outline.levelOutlines.Count).Where(k => BuildingToolContext.OutlineChanges(k, selected, building.StoreyCount, distance > 0)))
             {
                 var offsets = outline.levelOutlines[level].Select(c => Grow(c, distance)).ToList();
                 if (offsets.Any(c => c == null)) continue;

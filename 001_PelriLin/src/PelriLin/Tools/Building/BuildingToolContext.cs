@@ -921,8 +921,7 @@ namespace PelriLin.Tools.Building
                 int changed = 0;
                 foreach (int k in chosen.SelectMany(s => new[] { s, s + 1 }).Distinct())
                 {
-                    // A level's outline bounds the storey below it and the one above it: it shrinks only when both are chosen.
-                    bool shared = !((k == 0 || chosen.Contains(k - 1)) && (k == count || chosen.Contains(k)));
+                    bool shared = !OutlineChanges(k, chosen, count, grows: false);
                     outline.levelOutlines[k] = outline.levelOutlines[k].Select(c =>
                     {
                         var polyline = ToPolyline(c);
@@ -977,6 +976,14 @@ namespace PelriLin.Tools.Building
             ?? throw new InvalidOperationException($"Building {b.buildingId} is a {b.buildingType} building; this change works on outline and level_outline buildings.");
 
         /// <summary>Gives the storeys their new floor-to-floor heights and moves every level's curves to its new elevation.</summary>
+        /// <summary>
+        /// Whether level outline k may change when the given storeys change: storey s is where outlines s and s + 1 meet,
+        /// so an outline grows with any storey it bounds and shrinks only when every storey it bounds is given.
+        /// </summary>
+        internal static bool OutlineChanges(int k, ICollection<int> storeys, int storeyCount, bool grows) => grows
+            ? storeys.Contains(k - 1) || storeys.Contains(k)
+            : (k == 0 || storeys.Contains(k - 1)) && (k == storeyCount || storeys.Contains(k));
+
         /// <summary>Gives storeys new heights: each level's outlines (or a graph building's corridor and offset lines) move with its elevation.</summary>
         internal static void SetElevations(ABuildingBase b, Dictionary<int, double> heights)
         {
