@@ -113,6 +113,17 @@ namespace Dorsaro.Tests
         }
 
         [Fact]
+        public void WallsAndDoorsAreListedForAGraphBuildingJustHandedOver()
+        {
+            var graph = new ABuildingGraph(new List<Polyline> { new(new[] { new Point3d(0, 50, 0), new Point3d(40, 50, 0) }) },
+                2.0, 8.0, 5, 3.0, 4.0, 18.0, EBuildingType.double_loaded, 1);
+            graph.CreateUnits<AUnit>();
+            _plugIn.Building.SetCurrentBuilding(graph);
+            Assert.True(Run("query_walls_data", "{\"building_id\": 1}").GetProperty("total_walls").GetInt32() > 0);
+            Assert.True(Run("query_doors_data", "{\"building_id\": 1}").GetProperty("total_doors").GetInt32() > 0);
+        }
+
+        [Fact]
         public void UnitMixesAssignTypesInTheGivenRatioAndRedivideBySize()
         {
             int residential = UnitCountByType()["residential"];
@@ -130,6 +141,8 @@ namespace Dorsaro.Tests
                 .Where(u => u.GetProperty("type").GetString() != "circulation").Select(u => u.GetProperty("area").GetDouble()).ToList();
             Assert.True(areas.Count > residential);
             Assert.All(areas, a => Assert.InRange(a, 20, 150));
+            Assert.Contains(Run("query_units_data", "{\"building_id\": 0}").GetProperty("units").EnumerateArray(),
+                u => u.GetProperty("facade_length").GetDouble() > 0 && u.GetProperty("is_corner").GetBoolean() && u.GetProperty("facade_orientation").GetString() != "");
         }
 
         [Fact]

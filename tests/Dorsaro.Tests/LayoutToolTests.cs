@@ -102,6 +102,17 @@ namespace Dorsaro.Tests
         }
 
         [Fact]
+        public void FurniturePlacedBeforeAUnitMixIsClearedAfterIt()
+        {
+            int Wardrobes() => RhinoDoc.ActiveDoc.Objects.Count(o => o.Attributes.Name == "Dorsaro_Wall_Wardrobe");
+            int before = Wardrobes();
+            Run("apply_furniture_placement", $"{{{Unit}, \"placements\": [{{\"candidate_id\": \"Dorsaro_Wall_Wardrobe\", \"pose_index\": 0, \"room_type\": \"bedroom\"}}]}}");
+            Assert.True(Call("compute_unit_mix", "{\"unit_types\": [\"residential\"], \"ratios\": [1.0]}").Success);
+            Run("clear_furniture", $"{{{Unit}}}");
+            Assert.Equal(before, Wardrobes());
+        }
+
+        [Fact]
         public async Task ARoomThatDoesNotExistIsReported()
         {
             var reply = await _plugIn.Agent.ProcessAsync($"extract_room_features {{{Unit}, \"room_type\": \"kitchen\"}}");

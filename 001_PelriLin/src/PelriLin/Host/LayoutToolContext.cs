@@ -24,7 +24,7 @@ namespace PelriLin.Host
         private readonly RoomFeatureExtractor _extractor = new();
         private readonly PoseGenerator _poseGenerator = new();
         private readonly PlacementScorer _scorer = new();
-        private readonly Dictionary<AUnit, List<PlacedFurniture>> _placed = new();
+        private readonly Dictionary<(int, int, int), List<PlacedFurniture>> _placed = new();
 
         private class PlacedFurniture
         {
@@ -201,7 +201,7 @@ namespace PelriLin.Host
             _poseGenerator.GeneratePoses(block, features, PlacedPoses(unit));
 
         private List<PlacedFurniture> Placed(AUnit unit) =>
-            _placed.TryGetValue(unit, out var placed) ? placed : _placed[unit] = new List<PlacedFurniture>();
+            _placed.TryGetValue((unit.buildingId, unit.level, unit.id), out var placed) ? placed : _placed[(unit.buildingId, unit.level, unit.id)] = new List<PlacedFurniture>();
 
         private List<PlacementPose> PlacedPoses(AUnit unit) => Placed(unit).Select(p => p.Pose).ToList();
 

@@ -294,6 +294,8 @@ namespace TelmeLor.Architecture
                         // `b` takes the merged Brep; `a` is dropped below.
                         b.boundaryBrep = merged;
                         b.isBrepBased  = true;
+                        b.SetFacadeSegments(b.GetFacadeSegments().Concat(a.GetFacadeSegments()).ToList());
+                        b.SetCirculationSegments(b.GetCirculationSegments().Concat(a.GetCirculationSegments()).ToList());
 
                         // Rebuild the boundary polyline from the merged Brep's naked edges.
                         var mergedEdges = merged.DuplicateNakedEdgeCurves(true, false);

@@ -146,6 +146,12 @@ namespace TelmeLor.Architecture
 
             circulationBoundary = circulationBoundary_;
             facadeBoundary = facadeBoundary_;
+            facadeSegmentsList = (facadeBoundary_ != null && facadeBoundary_.Count >= 2)
+                ? new List<Line>(facadeBoundary_.GetSegments())
+                : null;
+            circulationSegmentsList = (circulationBoundary_ != null && circulationBoundary_.Count >= 2)
+                ? new List<Line>(circulationBoundary_.GetSegments())
+                : null;
             unitAttributes = new AUnitAttributes()
             {
                 wallWidth = 0.1,
@@ -917,7 +923,7 @@ namespace TelmeLor.Architecture
         {
 
             // if empty
-            if (spaceMesh == null)
+            if (spaceMesh == null || spaceMesh.Halfedges.Count == 0)
             {
                 CreateDefaultSpaceMesh();
                 if (spaceMesh == null)

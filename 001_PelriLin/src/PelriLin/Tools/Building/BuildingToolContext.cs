@@ -567,7 +567,7 @@ namespace PelriLin.Tools.Building
             var b = GetCurrentBuilding(buildingId);
             for (int i = 0; b?.units != null && i < b.units.Count; i++)
             {
-                foreach (var unit in b.units[i].Where(u => u != null && u.spaceMesh == null)) unit.CreateDefaultSpaceMesh();
+                foreach (var unit in b.units[i].Where(u => u != null && (u.spaceMesh == null || u.spaceMesh.Halfedges.Count == 0))) unit.CreateDefaultSpaceMesh();
                 foreach (var unit in b.units[i].Where(u => u?.doorTransforms != null))
                 {
                     foreach (var door in unit.doorTransforms)
