@@ -14,10 +14,10 @@ namespace Dorsaro.Tests
     {
         private DorsaroPlugIn _plugIn;
 
-        /// <summary>A 30 x 20 m block of three 3 m storeys, one unit a storey, under its own building id.</summary>
-        private void HandOver(int buildingId)
+        /// <summary>A 30 x 20 m block (or the outline given) of three 3 m storeys, one unit a storey, under its own building id.</summary>
+        private void HandOver(int buildingId, params Point3d[] outline)
         {
-            var building = new ABuildingOutline(new List<Curve> { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(30, 0, 0), new Point3d(30, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0) }) },
+            var building = new ABuildingOutline(new List<Curve> { new PolylineCurve(outline.Length > 0 ? outline : new[] { new Point3d(0, 0, 0), new Point3d(30, 0, 0), new Point3d(30, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0) }) },
                 new List<Curve>(), 3, 3.0, buildingId, new List<Curve>());
             building.CreateUnits<AUnitResidential>();
             var buildings = new BuildingToolContext();
@@ -85,6 +85,17 @@ namespace Dorsaro.Tests
             var call = new ToolCall { Id = "w", Name = "create_window_panel", Arguments = JsonDocument.Parse("{\"levels\": [0], \"division_distance\": 4.5, \"window_width\": 5}").RootElement };
             Assert.False((await _plugIn.Tools.ExecuteAsync(call)).Success);
             Assert.Equal(24, Run("scan_facade_elements", "{\"building_id\": 13}").GetProperty("element_count").GetInt32());
+        }
+
+        [Fact]
+        public void PilastersAtAnInsideCornerFaceTheFacesTheyWereMadeOn()
+        {
+            HandOver(15, new Point3d(40, 0, 0), new Point3d(60, 0, 0), new Point3d(60, 10, 0), new Point3d(50, 10, 0), new Point3d(50, 20, 0), new Point3d(40, 20, 0), new Point3d(40, 0, 0));
+            Assert.Equal(2, Created("create_pilasters", "{\"levels\": [0], \"ids\": [2, 3], \"width\": 0.4, \"depth\": 0.6, \"side\": \"left\"}"));
+            Assert.Equal(2, Created("create_pilasters", "{\"levels\": [1], \"ids\": [2, 3], \"width\": 0.4, \"depth\": 0.6, \"side\": \"right\"}"));
+            var directions = Run("query_facade_geometry", "{\"building_id\": 15}").GetProperty("geometries").EnumerateArray()
+                .Select(g => g.GetProperty("Metadata").GetProperty("Dorsaro_FaceID").GetString() + g.GetProperty("CardinalDirection").GetString());
+            Assert.Equal(new[] { "2N", "3E", "2N", "3E" }, directions);
         }
 
         [Fact]

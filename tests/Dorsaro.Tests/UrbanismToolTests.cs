@@ -3,6 +3,8 @@ using LanguageModel;
 using PelriLin.Host;
 using PelriLin.Tools;
 using PelriLin.Tools.Urbanism;
+using Rhino.Geometry;
+using TelmeLor.Architecture;
 using Xunit;
 
 namespace Dorsaro.Tests
@@ -91,6 +93,19 @@ namespace Dorsaro.Tests
             var elements = Run("query_urbanism_elements", "{}").GetProperty("area_by_type");
             Assert.Equal((1, 4), (elements.GetProperty("RoadNetwork").GetProperty("count").GetInt32(), elements.GetProperty("GreenArea").GetProperty("count").GetInt32()));
             Assert.Equal(0, Run("query_urbanism_elements", "{\"element_type\": \"Podium\"}").GetProperty("element_count").GetInt32());
+        }
+
+        [Fact]
+        public void TheUrbanSummaryReportsTheMasterplanTotals()
+        {
+            var building = new ABuildingOutline(new List<Curve> { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(30, 0, 0), new Point3d(30, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0) }) },
+                new List<Curve>(), 5, 3.0, 0, new List<Curve>());
+            building.CreateUnits<AUnit>();
+            _plugIn.Building.SetCurrentBuilding(building);
+            _plugIn.IsUrbanMode = true;
+            var masterplan = Regenerate().NewMetrics;
+            var summary = _plugIn.Tools.ExecuteAsync(new ToolCall { Id = "q", Name = "query_building_context", Arguments = JsonDocument.Parse("{}").RootElement }).Result.Content;
+            Assert.Contains($"Masterplan: {masterplan.BuildingCount} buildings, GFA {masterplan.TotalGFA:F1} m², NSA {masterplan.TotalNSA:F1} m²", summary);
         }
 
         [Fact]

@@ -357,6 +357,13 @@ namespace PelriLin.Host
             return faces;
         }
 
+        /// <summary>The host of a unit's face on a level as made at some division distance: of the faces with that id and width, the one nearest the element.</summary>
+        internal static Curve? Host(ABuildingBase building, int level, int unit, int faceId, double width, Point3d element) =>
+            Faces(building, 0).Where(f => f.Level == level && f.Unit == unit).Select(f => f.Host.GetLength())
+                .SelectMany(length => Enumerable.Range(1, (int)(length / width) + 1).Select(count => length / count * (1 + 1e-9)))
+                .SelectMany(bay => Faces(building, bay)).Where(f => f.Level == level && f.Unit == unit && f.FaceId == faceId && Math.Abs(f.Host.GetLength() - width) < 0.01)
+                .MinBy(f => f.Host.ClosestPoint(element, out var t) ? f.Host.PointAt(t).DistanceTo(element) : double.MaxValue)?.Host;
+
         /// <summary>Turns the host so that its right side (tangent x Z, where AFacade builds) points out of the level outline.</summary>
         internal static Curve Outward(Curve host, List<Curve> outlines)
         {

@@ -49,7 +49,7 @@ namespace PelriLin.Host
                 var mass = AreaMassProperties.Compute(e.Mesh);
                 var centroid = mass?.Centroid ?? e.Mesh.GetBoundingBox(true).Center;
                 var box = e.Mesh.GetBoundingBox(true);
-                var normal = OutwardNormal(building, int.Parse(e.Metadata["Dorsaro_Level"]), centroid);
+                var normal = OutwardNormal(building, e.Metadata, centroid);
                 return new FacadeGeometryInfo
                 {
                     Index = e.Index,
@@ -86,11 +86,14 @@ namespace PelriLin.Host
 
         private static double Area(Mesh mesh) => AreaMassProperties.Compute(mesh)?.Area ?? 0;
 
-        /// <summary>The outward normal of the face the element was made on: the segment of the level's facade outline nearest the element.</summary>
-        private static Vector3d OutwardNormal(ABuildingBase? building, int level, Point3d centroid)
+        /// <summary>The outward normal of the face the element was made on (Dorsaro_FaceID); for an element of no unit (railings), the segment of the level's facade outline nearest the element.</summary>
+        private static Vector3d OutwardNormal(ABuildingBase? building, Dictionary<string, string> metadata, Point3d centroid)
         {
+            int level = int.Parse(metadata["Dorsaro_Level"]);
             var outlines = building?.GetLevelFacadeOutlineByLevel(level) ?? new List<Curve>();
             var face = outlines.SelectMany(c => c.DuplicateSegments()).MinBy(s => s.ClosestPoint(centroid, out var t) ? s.PointAt(t).DistanceTo(centroid) : double.MaxValue);
+            if (building != null && int.TryParse(metadata.GetValueOrDefault("Dorsaro_UnitID"), out var unit))
+                face = FacadeAuthoringToolContext.Host(building, level, unit, int.Parse(metadata["Dorsaro_FaceID"]), double.Parse(metadata["Dorsaro_Width"]), centroid) ?? face;
             if (face == null) return Vector3d.Zero;
             var host = FacadeAuthoringToolContext.Outward(face, outlines);
             var normal = Vector3d.CrossProduct(host.PointAtEnd - host.PointAtStart, Vector3d.ZAxis);

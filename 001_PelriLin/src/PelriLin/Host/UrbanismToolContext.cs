@@ -240,7 +240,7 @@ namespace PelriLin.Host
             if (site == null)
                 return new MasterplanRegenerationResult { Message = "No site outline", ErrorDetails = "No closed planar curve in the document to use as site outline." };
             var typologyName = string.IsNullOrEmpty(parameters?.Typology) ? _parameters.Typology : parameters.Typology;
-            if (!Enum.TryParse(typologyName, out EUrbanTypology typology))
+            if (!Enum.TryParse(typologyName, out EUrbanTypology typology) || !Enum.IsDefined(typology))
                 return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{typologyName}'." };
             if (parameters != null) Merge(parameters);
 

@@ -495,7 +495,7 @@ namespace PelriLin.Tools.Building
             }
             if (IsUrbanMode)
             {
-                var metrics = GetDevelopmentMetrics();
+                var metrics = GetMasterplanMetrics()[0];
                 sb.AppendLine($"Masterplan: {metrics.TotalBuildings} buildings, GFA {metrics.TotalGFA:F1} m², NSA {metrics.TotalNSA:F1} m², {metrics.TotalUnits} units");
             }
             return sb.ToString();
