@@ -260,7 +260,7 @@ namespace PelriLin.Host
                     field = attractors.GetNormalizedValueAt(face.Host.PointAtNormalizedLength(0.5) + Vector3d.ZAxis * (face.Height / 2));
                 foreach (var (part, mesh) in build(face, field))
                 {
-                    if (!Bake(buildingId, face.Level, face.Unit, face.FaceId, face.Host.GetLength(), face.Height, component, part, target.Layer, mesh, material, color)) continue;
+                    if (!Bake(buildingId, face.Level, face.Unit, face.FaceId, face.Host.GetLength(), face.Height, component, part, target.Layer, mesh, material, color, target.DivisionDistance ?? DefaultBay)) continue;
                     count++;
                     baked.Add(buildingId);
                 }
@@ -298,7 +298,7 @@ namespace PelriLin.Host
         }
 
         private static bool Bake(int buildingId, int level, int? unit, int faceId, double width, double height, string component,
-            string part, int stack, Mesh mesh, string? material, string? color)
+            string part, int stack, Mesh mesh, string? material, string? color, double? bay = null)
         {
             if (mesh == null || !mesh.IsValid) return false;
             var (layer, fallback) = Parts[part];
@@ -313,6 +313,7 @@ namespace PelriLin.Host
             attributes.SetUserString("Dorsaro_Layer", stack.ToString());
             attributes.SetUserString("Dorsaro_Width", width.ToString("F2"));
             attributes.SetUserString("Dorsaro_Height", height.ToString("F2"));
+            attributes.SetUserString("Dorsaro_DivisionDistance", bay?.ToString("R"));
             attributes.SetUserString("Material", finish);
             if (color != null && !IsGlass(finish)) Tint(attributes, color);
             return Doc.Objects.Add(mesh, attributes) != Guid.Empty;
@@ -357,12 +358,9 @@ namespace PelriLin.Host
             return faces;
         }
 
-        /// <summary>The host of a unit's face on a level as made at some division distance: of the faces with that id and width, the one nearest the element.</summary>
-        internal static Curve? Host(ABuildingBase building, int level, int unit, int faceId, double width, Point3d element) =>
-            Faces(building, 0).Where(f => f.Level == level && f.Unit == unit).Select(f => f.Host.GetLength())
-                .SelectMany(length => Enumerable.Range(1, (int)(length / width) + 1).Select(count => length / count * (1 + 1e-9)))
-                .SelectMany(bay => Faces(building, bay)).Where(f => f.Level == level && f.Unit == unit && f.FaceId == faceId && Math.Abs(f.Host.GetLength() - width) < 0.01)
-                .MinBy(f => f.Host.ClosestPoint(element, out var t) ? f.Host.PointAt(t).DistanceTo(element) : double.MaxValue)?.Host;
+        /// <summary>The hosts of a building's unit faces by level, unit and face id, as cut into bays of the given division distance.</summary>
+        internal static Dictionary<(int Level, int Unit, int FaceId), Curve> Hosts(ABuildingBase building, double bay) =>
+            Faces(building, bay).ToDictionary(f => (f.Level, f.Unit, f.FaceId), f => f.Host);
 
         /// <summary>Turns the host so that its right side (tangent x Z, where AFacade builds) points out of the level outline.</summary>
         internal static Curve Outward(Curve host, List<Curve> outlines)
