@@ -50,8 +50,7 @@ namespace PelriLin.Host
                 var mass = AreaMassProperties.Compute(e.Mesh);
                 var centroid = mass?.Centroid ?? e.Mesh.GetBoundingBox(true).Center;
                 var box = e.Mesh.GetBoundingBox(true);
-                var normal = OutwardNormal(building, e.Metadata, centroid,
-                    bay => hosts.TryGetValue(bay, out var h) ? h : hosts[bay] = FacadeAuthoringToolContext.Hosts(building!, bay));
+                var normal = OutwardNormal(building, e.Metadata, centroid, hosts);
                 return new FacadeGeometryInfo
                 {
                     Index = e.Index,
@@ -90,13 +89,14 @@ namespace PelriLin.Host
 
         /// <summary>The outward normal of the face the element was made on (Dorsaro_FaceID); for an element of no unit (railings), the segment of the level's facade outline nearest the element.</summary>
         private static Vector3d OutwardNormal(ABuildingBase? building, Dictionary<string, string> metadata, Point3d centroid,
-            Func<double, Dictionary<(int Level, int Unit, int FaceId), Curve>> hosts)
+            Dictionary<double, Dictionary<(int Level, int Unit, int FaceId), Curve>> hosts)
         {
             int level = int.Parse(metadata["Dorsaro_Level"]);
             var outlines = building?.GetLevelFacadeOutlineByLevel(level) ?? new List<Curve>();
-            var face = outlines.SelectMany(c => c.DuplicateSegments()).MinBy(s => s.ClosestPoint(centroid, out var t) ? s.PointAt(t).DistanceTo(centroid) : double.MaxValue);
-            if (building != null && int.TryParse(metadata.GetValueOrDefault("Dorsaro_UnitID"), out var unit) && double.TryParse(metadata.GetValueOrDefault("Dorsaro_DivisionDistance"), out var bay))
-                face = hosts(bay).GetValueOrDefault((level, unit, int.Parse(metadata["Dorsaro_FaceID"]))) ?? face;
+            var face = building != null && int.TryParse(metadata.GetValueOrDefault("Dorsaro_UnitID"), out var unit) && double.TryParse(metadata.GetValueOrDefault("Dorsaro_DivisionDistance"), out var bay)
+                ? (hosts.TryGetValue(bay, out var faces) ? faces : hosts[bay] = FacadeAuthoringToolContext.Hosts(building, bay)).GetValueOrDefault((level, unit, int.Parse(metadata["Dorsaro_FaceID"])))
+                : null;
+            face ??= outlines.SelectMany(c => c.DuplicateSegments()).MinBy(s => s.ClosestPoint(centroid, out var t) ? s.PointAt(t).DistanceTo(centroid) : double.MaxValue);
             if (face == null) return Vector3d.Zero;
             var host = FacadeAuthoringToolContext.Outward(face, outlines);
             var normal = Vector3d.CrossProduct(host.PointAtEnd - host.PointAtStart, Vector3d.ZAxis);

@@ -200,8 +200,12 @@ namespace PelriLin.Host
         private List<PlacementPose> Poses(AUnit unit, FurnitureBlock block, RoomFeatureSet features) =>
             _poseGenerator.GeneratePoses(block, features, PlacedPoses(unit));
 
-        private List<PlacedFurniture> Placed(AUnit unit) =>
-            _placed.TryGetValue((unit.buildingId, unit.level, unit.id), out var placed) ? placed : _placed[(unit.buildingId, unit.level, unit.id)] = new List<PlacedFurniture>();
+        /// <summary>The furniture placed in a unit, kept by building, level and unit id so that it outlives a retyped unit object.</summary>
+        private List<PlacedFurniture> Placed(AUnit unit)
+        {
+            var key = (unit.buildingId, unit.level, unit.id);
+            return _placed.TryGetValue(key, out var placed) ? placed : _placed[key] = new List<PlacedFurniture>();
+        }
 
         private List<PlacementPose> PlacedPoses(AUnit unit) => Placed(unit).Select(p => p.Pose).ToList();
 

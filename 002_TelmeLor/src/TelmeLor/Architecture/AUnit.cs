@@ -90,12 +90,8 @@ namespace TelmeLor.Architecture
             isBrepBased = false;
             circulationBoundary = circulationBoundary_;
             facadeBoundary = facadeBoundary_;
-            facadeSegmentsList = (facadeBoundary_ != null && facadeBoundary_.Count >= 2)
-                ? new List<Line>(facadeBoundary_.GetSegments())
-                : null;
-            circulationSegmentsList = (circulationBoundary_ != null && circulationBoundary_.Count >= 2)
-                ? new List<Line>(circulationBoundary_.GetSegments())
-                : null;
+            facadeSegmentsList = SegmentsOf(facadeBoundary_);
+            circulationSegmentsList = SegmentsOf(circulationBoundary_);
             height = height_;
             unitAttributes = new AUnitAttributes()
             {
@@ -146,12 +142,8 @@ namespace TelmeLor.Architecture
 
             circulationBoundary = circulationBoundary_;
             facadeBoundary = facadeBoundary_;
-            facadeSegmentsList = (facadeBoundary_ != null && facadeBoundary_.Count >= 2)
-                ? new List<Line>(facadeBoundary_.GetSegments())
-                : null;
-            circulationSegmentsList = (circulationBoundary_ != null && circulationBoundary_.Count >= 2)
-                ? new List<Line>(circulationBoundary_.GetSegments())
-                : null;
+            facadeSegmentsList = SegmentsOf(facadeBoundary_);
+            circulationSegmentsList = SegmentsOf(circulationBoundary_);
             unitAttributes = new AUnitAttributes()
             {
                 wallWidth = 0.1,
@@ -164,6 +156,10 @@ namespace TelmeLor.Architecture
             };
             heIndices = new int[1];
         }
+
+        /// <summary>The segments of a facade or circulation polyline, or null when it has none.</summary>
+        private static List<Line> SegmentsOf(Polyline polyline) =>
+            polyline != null && polyline.Count >= 2 ? new List<Line>(polyline.GetSegments()) : null;
 
         /// <summary>
         /// Copy constructor.
