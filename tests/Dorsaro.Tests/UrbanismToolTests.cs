@@ -67,6 +67,29 @@ namespace Dorsaro.Tests
         }
 
         [Fact]
+        public void ParcelRegenerationRefusesATypologyOrRowPatternTheEnginesDoNotDefine()
+        {
+            Regenerate();
+            ParcelConstraintsData Constraints() => Run("urban_get_parcel_constraints", "{\"parcel_id\": 2}").GetProperty("Parcels")[0].Deserialize<ParcelConstraintsData>();
+            int Buildings() => Run("urban_get_metrics", "{}").GetProperty("Metrics").GetProperty("BuildingCount").GetInt32();
+            var (before, count) = (Constraints(), Buildings());
+
+            foreach (var (field, name) in new[] { ("typology", "9"), ("typology", "tower"), ("row_pattern", "7") })
+            {
+                var refused = _plugIn.Tools.ExecuteAsync(new ToolCall { Id = "r", Name = "urban_regenerate",
+                    Arguments = JsonDocument.Parse($"{{\"scope\": \"parcel\", \"parcel_id\": 2, \"{field}\": \"{name}\"}}").RootElement }).Result;
+                Assert.False(refused.Success);
+                Assert.Contains($"'{name}'", refused.Content);
+            }
+            var after = Constraints();
+            Assert.Equal((before.Typology, before.RowPattern, count), (after.Typology, after.RowPattern, Buildings()));
+
+            Run("urban_regenerate", "{\"scope\": \"parcel\", \"parcel_id\": 2, \"typology\": \"row\", \"row_pattern\": \"l_shape\"}");
+            after = Constraints();
+            Assert.Equal(("row", "l_shape"), (after.Typology, after.RowPattern));
+        }
+
+        [Fact]
         public void ShorteningCornerBuildingsKeepsTheMetricsAnswering()
         {
             Run("create_rectangle", "{\"corner_x\": 0, \"corner_y\": 0, \"width\": 150, \"depth\": 100}");

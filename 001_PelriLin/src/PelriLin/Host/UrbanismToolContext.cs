@@ -270,6 +270,10 @@ namespace PelriLin.Host
         {
             if (parcelId < 0 || parcelId >= _manager.Parcels.Count)
                 return new MasterplanRegenerationResult { Message = "Unknown parcel", ErrorDetails = $"Parcel {parcelId} does not exist ({_manager.Parcels.Count} parcels)." };
+            if (IsUnknown<EUrbanTypology>(overrides?.Typology))
+                return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{overrides.Typology}'." };
+            if (IsUnknown<ERowPattern>(overrides?.RowPattern))
+                return new MasterplanRegenerationResult { Message = "Unknown row pattern", ErrorDetails = $"Unknown row pattern '{overrides.RowPattern}'." };
             var parcel = _manager.Parcels[parcelId];
             if (overrides != null)
             {
@@ -291,6 +295,10 @@ namespace PelriLin.Host
         }
 
         // ── helpers ──
+
+        /// <summary>A name given that the enum does not define (numbers included); an empty name is no override.</summary>
+        private static bool IsUnknown<T>(string name) where T : struct, Enum =>
+            !string.IsNullOrEmpty(name) && !(Enum.TryParse(name, out T value) && Enum.IsDefined(value));
 
         private MasterplanRegenerationResult Regenerated(string message) => new MasterplanRegenerationResult
         {
