@@ -240,7 +240,7 @@ namespace PelriLin.Host
             if (site == null)
                 return new MasterplanRegenerationResult { Message = "No site outline", ErrorDetails = "No closed planar curve in the document to use as site outline." };
             var typologyName = string.IsNullOrEmpty(parameters?.Typology) ? _parameters.Typology : parameters.Typology;
-            if (!Enum.TryParse(typologyName, out EUrbanTypology typology) || !Enum.IsDefined(typology))
+            if (!IsDefined(typologyName, out EUrbanTypology typology))
                 return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{typologyName}'." };
             if (parameters != null) Merge(parameters);
 
@@ -270,9 +270,9 @@ namespace PelriLin.Host
         {
             if (parcelId < 0 || parcelId >= _manager.Parcels.Count)
                 return new MasterplanRegenerationResult { Message = "Unknown parcel", ErrorDetails = $"Parcel {parcelId} does not exist ({_manager.Parcels.Count} parcels)." };
-            if (IsUnknown<EUrbanTypology>(overrides?.Typology))
+            if (!string.IsNullOrEmpty(overrides?.Typology) && !IsDefined(overrides.Typology, out EUrbanTypology _))
                 return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{overrides.Typology}'." };
-            if (IsUnknown<ERowPattern>(overrides?.RowPattern))
+            if (!string.IsNullOrEmpty(overrides?.RowPattern) && !IsDefined(overrides.RowPattern, out ERowPattern _))
                 return new MasterplanRegenerationResult { Message = "Unknown row pattern", ErrorDetails = $"Unknown row pattern '{overrides.RowPattern}'." };
             var parcel = _manager.Parcels[parcelId];
             if (overrides != null)
@@ -296,9 +296,9 @@ namespace PelriLin.Host
 
         // ── helpers ──
 
-        /// <summary>A name given that the enum does not define (numbers included); an empty name is no override.</summary>
-        private static bool IsUnknown<T>(string name) where T : struct, Enum =>
-            !string.IsNullOrEmpty(name) && !(Enum.TryParse(name, out T value) && Enum.IsDefined(value));
+        /// <summary>True when name is a value that T defines; a number counts only if T defines it.</summary>
+        private static bool IsDefined<T>(string name, out T value) where T : struct, Enum =>
+            Enum.TryParse(name, out value) && Enum.IsDefined(value);
 
         private MasterplanRegenerationResult Regenerated(string message) => new MasterplanRegenerationResult
         {
