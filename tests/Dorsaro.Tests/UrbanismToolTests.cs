@@ -67,17 +67,19 @@ namespace Dorsaro.Tests
         }
 
         [Fact]
-        public void ParcelRegenerationRefusesATypologyOrRowPatternTheEnginesDoNotDefine()
+        public void RegenerationRefusesATypologyOrRowPatternTheEnginesDoNotDefine()
         {
             Regenerate();
             ParcelConstraintsData Constraints() => Run("urban_get_parcel_constraints", "{\"parcel_id\": 2}").GetProperty("Parcels")[0].Deserialize<ParcelConstraintsData>();
             int Buildings() => Run("urban_get_metrics", "{}").GetProperty("Metrics").GetProperty("BuildingCount").GetInt32();
             var (before, count) = (Constraints(), Buildings());
 
-            foreach (var (field, name) in new[] { ("typology", "9"), ("typology", "tower"), ("row_pattern", "7") })
+            const string parcel = "\"parcel\", \"parcel_id\": 2", all = "\"all\"";
+            foreach (var (scope, field, name) in new[] { (parcel, "typology", "9"), (parcel, "typology", "tower"), (parcel, "row_pattern", "7"),
+                         (all, "row_pattern", "7"), (all, "row_pattern", "zigzag") })
             {
                 var refused = _plugIn.Tools.ExecuteAsync(new ToolCall { Id = "r", Name = "urban_regenerate",
-                    Arguments = JsonDocument.Parse($"{{\"scope\": \"parcel\", \"parcel_id\": 2, \"{field}\": \"{name}\"}}").RootElement }).Result;
+                    Arguments = JsonDocument.Parse($"{{\"scope\": {scope}, \"{field}\": \"{name}\"}}").RootElement }).Result;
                 Assert.False(refused.Success);
                 Assert.Contains($"'{name}'", refused.Content);
             }
@@ -87,6 +89,8 @@ namespace Dorsaro.Tests
             Run("urban_regenerate", "{\"scope\": \"parcel\", \"parcel_id\": 2, \"typology\": \"row\", \"row_pattern\": \"l_shape\"}");
             after = Constraints();
             Assert.Equal(("row", "l_shape"), (after.Typology, after.RowPattern));
+            Run("urban_regenerate", "{\"scope\": \"all\", \"row_pattern\": \"u_shape\"}");
+            Assert.Equal("u_shape", Constraints().RowPattern);
         }
 
         [Fact]

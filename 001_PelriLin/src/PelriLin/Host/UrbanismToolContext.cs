@@ -242,6 +242,9 @@ namespace PelriLin.Host
             var typologyName = string.IsNullOrEmpty(parameters?.Typology) ? _parameters.Typology : parameters.Typology;
             if (!IsDefined(typologyName, out EUrbanTypology typology))
                 return new MasterplanRegenerationResult { Message = "Unknown typology", ErrorDetails = $"Unknown typology '{typologyName}'." };
+            var patternName = string.IsNullOrEmpty(parameters?.RowPattern) ? _parameters.RowPattern : parameters.RowPattern;
+            if (!IsDefined(patternName, out ERowPattern pattern))
+                return new MasterplanRegenerationResult { Message = "Unknown row pattern", ErrorDetails = $"Unknown row pattern '{patternName}'." };
             if (parameters != null) Merge(parameters);
 
             // blocks of about one maximum building length square, streets between them
@@ -252,7 +255,6 @@ namespace PelriLin.Host
                 _parameters.MaxBuildingLength, _parameters.MinBuildingLength, _parameters.UnitDepth, _parameters.Setback,
                 TargetBuildingWidth, _parameters.UnitDepth);
             // the parameters the manager does not take are set on the parcels, which are then rebuilt
-            Enum.TryParse(_parameters.RowPattern, out ERowPattern pattern);
             if (_parameters.SideSetback >= 0 || _parameters.RearSetback >= 0 || pattern != ERowPattern.perimeter || _parameters.RowPatternRotation != 0)
                 foreach (var parcel in _manager.Parcels)
                 {
